@@ -1,3 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using DropboxStandIn;
+using EDCSender;
 using edcPlugins;
 using Xunit;
 
@@ -5,8 +12,111 @@ using Xunit;
 
 namespace tests
 {
-    public class PluginTests
+    public class PluginTests : IDisposable
     {
+        const string Callback = "http://www.edc-vendor.example/edc";
+        const string Server = "http://127.0.0.1:8766";
+
+        /// <summary>
+        /// The plug-in with the addresses it sends the browser to kept: Mono's WebBrowser goes
+        /// nowhere and reports nothing, so the tests read them here and report them back as the
+        /// host does.
+        /// </summary>
+        class Uploader : snsDropboxUploader
+        {
+            public readonly List<string> Addresses = new List<string>();
+
+            protected override void NavigateTo(string url)
+            {
+                lock (Addresses)
+                {
+                    Addresses.Add(url);
+                }
+                base.NavigateTo(url);
+            }
+
+            public bool Went(string url)
+            {
+                lock (Addresses)
+                {
+                    return Addresses.Exists(address => address.StartsWith(url));
+                }
+            }
+        }
+
+        readonly string m_folder = Path.Combine(Path.GetTempPath(), "dropbox-tests-" + Guid.NewGuid().ToString("N"));
+        readonly DropboxServer m_server;
+        readonly CEDCSender m_send = new CEDCSender();
+        readonly ErrorHandler m_errorHandler = new ErrorHandler();
+
+        static PluginTests()
+        {
+            Environment.SetEnvironmentVariable("DROPBOX_URL", Server);
+        }
+
+        public PluginTests()
+        {
+            m_server = new DropboxServer(Server, m_folder);
+        }
+
+        public void Dispose()
+        {
+            m_server.Dispose();
+            if (Directory.Exists(m_folder))
+            {
+                Directory.Delete(m_folder, true);
+            }
+        }
+
+        Uploader Start(params string[] files)
+        {
+            Uploader plugin = new Uploader();
+            // made on the test's own thread, whose messages WaitFor runs
+            plugin.Init(new WebBrowser(), m_send, m_errorHandler, files, string.Empty);
+            return plugin;
+        }
+
+        /// <summary>
+        /// Init, then the user allows access on the authorization page and opens folderPage.
+        /// </summary>
+        Uploader SignIn(string folderPage, params string[] files)
+        {
+            Uploader plugin = Start(files);
+            Assert.True(WaitFor(() => plugin.Went(Server + "/1/oauth/authorize")));
+            plugin.ProcessAutorizedURL(Callback + "?oauth_token=" + m_server.RequestTokens[m_server.RequestTokens.Count - 1]);
+            plugin.ProcessAutorizedURL(folderPage);
+            return plugin;
+        }
+
+        static string NewFile(string name, int size)
+        {
+            string path = Path.Combine(Path.GetTempPath(), name);
+            byte[] data = new byte[size];
+            new Random(size).NextBytes(data);
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        static string Token(CEDCSender send, string name)
+        {
+            object value = null;
+            return send.Read(name, ref value, IntPtr.Zero) == 0 ? (string)value : string.Empty;
+        }
+
+        /// <summary>
+        /// Runs the thread's messages, as the host's window does, until the condition holds.
+        /// </summary>
+        static bool WaitFor(Func<bool> condition, int milliseconds = 20000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return condition();
+        }
+
         [Fact]
         public void ListedByTheHostWithNameDescriptionAndIcon()
         {
@@ -15,6 +125,23 @@ namespace tests
             Assert.Equal("Dropbox", plugin.GetSNSName());
             Assert.Equal("Upload image to Dropbox social network.", plugin.GetSNSDescription());
             Assert.Equal(16, plugin.GetSNSIcon().Width);
+        }
+
+        [Fact]
+        public void SignedInUploadStoresEveryFileInTheChosenFolder()
+        {
+            string first = NewFile("first.jpg", 3000), second = NewFile("second.png", 70000);
+            Uploader plugin = SignIn("https://www.dropbox.com/home#!/home/Photos", first, second);
+
+            Assert.NotEqual(string.Empty, Token(m_send, "boot.save.dropbox.token"));
+            Assert.NotEqual(string.Empty, Token(m_send, "boot.save.dropbox.secret"));
+            Assert.True(plugin.IsUploadAvailable());
+            Assert.True(plugin.UploadImage(first));
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(m_folder, "Photos", "second.png"))
+                && new FileInfo(Path.Combine(m_folder, "Photos", "second.png")).Length == 70000));
+            Assert.Equal(File.ReadAllBytes(first), File.ReadAllBytes(Path.Combine(m_folder, "Photos", "first.jpg")));
+            Assert.Contains(m_send.Changes, change => change.Key == "base.scale");
+            Assert.Empty(m_errorHandler.Errors);
         }
     }
 }

@@ -12,11 +12,21 @@ namespace edcPlugins
         /// Endpoints of the Dropbox OAuth 1.0 flow: request token, user authorization, access
         /// token, then signed API calls.
         /// </summary>
-        protected const string RequestToken = "https://api.dropbox.com/1/oauth/request_token";
-        protected const string Authorize = "https://www.dropbox.com/1/oauth/authorize";
-        protected const string AccessToken = "https://api.dropbox.com/1/oauth/access_token";
-        protected const string AccountInfo = "https://api.dropbox.com/1/account/info";
-        protected const string FilesPost = "https://api-content.dropbox.com/1/files_put/";        
+        protected static readonly string RequestToken = Host("https://api.dropbox.com") + "/1/oauth/request_token";
+        protected static readonly string Authorize = Host("https://www.dropbox.com") + "/1/oauth/authorize";
+        protected static readonly string AccessToken = Host("https://api.dropbox.com") + "/1/oauth/access_token";
+        protected static readonly string AccountInfo = Host("https://api.dropbox.com") + "/1/account/info";
+        protected static readonly string FilesPost = Host("https://api-content.dropbox.com") + "/1/files_put/";        
+
+        /// <summary>
+        /// The setting DROPBOX_URL (a base address such as http://127.0.0.1:8765) stands in for
+        /// every Dropbox host; unset, the host stays.
+        /// </summary>
+        public static string Host(string host)
+        {
+            string setting = Environment.GetEnvironmentVariable("DROPBOX_URL");
+            return string.IsNullOrEmpty(setting) ? host : setting.TrimEnd('/');
+        }
 
         protected UploadProgressChangedEventHandler m_progressHandler;
         protected UploadDataCompletedEventHandler m_completeHandler;

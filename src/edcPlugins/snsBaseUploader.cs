@@ -78,7 +78,7 @@ namespace edcPlugins
         /// <summary>
         /// Hands the address to the browser on its own thread, without waiting for it.
         /// </summary>
-        protected void NavigateTo(string url)
+        protected virtual void NavigateTo(string url)
         {
             OnBrowserThread(() => m_browser.Navigate(url));
         }

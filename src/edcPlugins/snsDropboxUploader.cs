@@ -21,7 +21,7 @@ namespace edcPlugins
         protected const string m_appKey = "YOUR_DROPBOX_APP_KEY";
         protected const string m_appSecret = "YOUR_DROPBOX_APP_SECRET";
 
-        protected const string dropboxUrl = "www.dropbox.com";
+        protected static readonly string dropboxUrl = new Uri(DropboxAPI.Host("https://www.dropbox.com")).Authority;
 
         protected const string callbackUrl = "http://www.edc-vendor.example/edc";
 
