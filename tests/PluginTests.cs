@@ -35,6 +35,17 @@ namespace tests
                 base.NavigateTo(url);
             }
 
+            public int Navigations
+            {
+                get
+                {
+                    lock (Addresses)
+                    {
+                        return Addresses.Count;
+                    }
+                }
+            }
+
             public bool Went(string url)
             {
                 lock (Addresses)
@@ -88,6 +99,18 @@ namespace tests
             return plugin;
         }
 
+        /// <summary>
+        /// The host starts the batch with its first file; at the end of the batch the plug-in sends
+        /// the browser back to the folder page, whose address this returns.
+        /// </summary>
+        static string UploadBatch(Uploader plugin, string first)
+        {
+            int before = plugin.Navigations;
+            Assert.True(plugin.UploadImage(first));
+            Assert.True(WaitFor(() => plugin.Navigations > before));
+            return plugin.Addresses[before];
+        }
+
         static string NewFile(string name, int size)
         {
             string path = Path.Combine(Path.GetTempPath(), name);
@@ -136,12 +159,111 @@ namespace tests
             Assert.NotEqual(string.Empty, Token(m_send, "boot.save.dropbox.token"));
             Assert.NotEqual(string.Empty, Token(m_send, "boot.save.dropbox.secret"));
             Assert.True(plugin.IsUploadAvailable());
-            Assert.True(plugin.UploadImage(first));
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(m_folder, "Photos", "second.png"))
-                && new FileInfo(Path.Combine(m_folder, "Photos", "second.png")).Length == 70000));
+            Assert.Equal("https://www.dropbox.com/home#!/home/Photos/", UploadBatch(plugin, first));
             Assert.Equal(File.ReadAllBytes(first), File.ReadAllBytes(Path.Combine(m_folder, "Photos", "first.jpg")));
+            Assert.Equal(File.ReadAllBytes(second), File.ReadAllBytes(Path.Combine(m_folder, "Photos", "second.png")));
             Assert.Contains(m_send.Changes, change => change.Key == "base.scale");
             Assert.Empty(m_errorHandler.Errors);
+        }
+
+        [Fact]
+        public void SavedTokenIsReusedWithoutANewRequestToken()
+        {
+            SignIn("https://www.dropbox.com/home#!/home/Photos");
+            int issued = m_server.RequestTokens.Count;
+
+            Uploader second = Start(NewFile("first.jpg", 3000));
+            Assert.True(WaitFor(() => second.Went("https://www.dropbox.com/home#!/home")));
+            second.ProcessAutorizedURL("https://www.dropbox.com/home#!/home/Photos");
+
+            Assert.True(second.IsUploadAvailable());
+            Assert.Equal(issued, m_server.RequestTokens.Count);
+        }
+
+        [Fact]
+        public void OfflineSignInLeavesNoTokenAndNoUpload()
+        {
+            m_server.Dispose();
+            Uploader plugin = Start(NewFile("first.jpg", 3000));
+            WaitFor(() => false, 500);
+            plugin.ProcessAutorizedURL("https://www.dropbox.com/home#!/home/Photos");
+
+            Assert.Equal(string.Empty, Token(m_send, "boot.save.dropbox.token"));
+            Assert.False(plugin.IsUploadAvailable());
+            Assert.Equal(0, plugin.Navigations); // the offline page, no Dropbox address
+        }
+
+        [Theory]
+        [InlineData("?oauth_token={0}&not_approved=true")]
+        [InlineData("?oauth_token=refused")]
+        public void RefusedAuthorizationKeepsNoToken(string reply)
+        {
+            Uploader plugin = Start(NewFile("first.jpg", 3000));
+            Assert.True(WaitFor(() => plugin.Went(Server + "/1/oauth/authorize")));
+            plugin.ProcessAutorizedURL(Callback + string.Format(reply, m_server.RequestTokens[0]));
+            plugin.ProcessAutorizedURL("https://www.dropbox.com/home#!/home/Photos");
+
+            Assert.True(plugin.Went("about:blank"));
+            Assert.Equal(string.Empty, Token(m_send, "boot.save.dropbox.token"));
+            Assert.False(plugin.IsUploadAvailable());
+        }
+
+        [Fact]
+        public void HomePageUploadsToTheRootAndLogoutWipesTheToken()
+        {
+            string file = NewFile("root.jpg", 2000);
+            Uploader plugin = SignIn("https://www.dropbox.com/home#!/home", file);
+
+            UploadBatch(plugin, file);
+            Assert.True(File.Exists(Path.Combine(m_folder, "root.jpg")));
+
+            plugin.ProcessAutorizedURL("https://www.dropbox.com/logout");
+            Assert.Equal(string.Empty, Token(m_send, "boot.save.dropbox.token"));
+            Assert.False(plugin.IsUploadAvailable());
+        }
+
+        [Fact]
+        public void NoUploadWithoutFiles()
+        {
+            Uploader plugin = SignIn("https://www.dropbox.com/home#!/home/Photos");
+
+            Assert.NotEqual(string.Empty, Token(m_send, "boot.save.dropbox.token"));
+            Assert.False(plugin.IsUploadAvailable());
+        }
+
+        [Fact]
+        public void EveryFailedFileReachesTheErrorHandlerAndTheBatchGoesOn()
+        {
+            string first = NewFile("first.jpg", 3000);
+            Uploader plugin = SignIn("https://www.dropbox.com/home#!/home/Photos", first, NewFile("second.png", 70000));
+            m_server.Dispose();
+
+            UploadBatch(plugin, first);
+            Assert.Equal(2, m_errorHandler.Errors.Count);
+        }
+
+        [Fact]
+        public void CancelStopsTheBatchAfterTheFileInFlight()
+        {
+            string first = NewFile("first.jpg", 3000);
+            Uploader plugin = SignIn("https://www.dropbox.com/home#!/home/Photos", first, NewFile("second.png", 70000));
+            int before = plugin.Navigations;
+
+            Assert.True(plugin.UploadImage(first));
+            plugin.CancelUpload(false);
+            Assert.True(WaitFor(() => plugin.Navigations > before));
+            Assert.True(File.Exists(Path.Combine(m_folder, "Photos", "first.jpg")));
+            Assert.False(File.Exists(Path.Combine(m_folder, "Photos", "second.png")));
+        }
+
+        [Fact]
+        public void ExtractParameterFromURLReadsAddressesAndBodies()
+        {
+            Assert.Equal("abc", HttpAPILayer.ExtractParameterFromURL(Callback + "?oauth_token=abc", "oauth_token", 0));
+            Assert.Equal("b", HttpAPILayer.ExtractParameterFromURL("oauth_token_secret=a&oauth_token=b", "oauth_token", 0));
+            Assert.Equal("a", HttpAPILayer.ExtractParameterFromURL("oauth_token_secret=a&oauth_token=b", "oauth_token_secret", 0));
+            Assert.Equal(string.Empty, HttpAPILayer.ExtractParameterFromURL(Callback + "?oauth_token=abc", "not_approved", 0));
+            Assert.Equal("2", HttpAPILayer.ExtractParameterFromURL("x=1&x=2", "x", 1));
         }
     }
 }

@@ -344,7 +344,7 @@ namespace edcPlugins
                         string homeLogic = "https://www.dropbox.com/home#!/";                    
                         // m_destinationFolder already ends in "/" when not empty, as set by
                         // ProcessAutorizedURL.
-                        NavigateTo(m_api.GetUserHomePage(homeLogic) + m_destinationFolder);
+                        NavigateTo(m_api.GetUserHomePage(homeLogic) + "/" + m_destinationFolder);
                     }
                     return true;
                 }
