@@ -24,14 +24,16 @@ namespace example
             }
             string folder = args[0];
             string[] files = args.Skip(1).ToArray();
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DROPBOX_URL")))
+            string dropboxUrl = Environment.GetEnvironmentVariable("DROPBOX_URL");
+            if (string.IsNullOrEmpty(dropboxUrl))
             {
-                Environment.SetEnvironmentVariable("DROPBOX_URL", "http://127.0.0.1:8765");
+                dropboxUrl = "http://127.0.0.1:8765";
+                Environment.SetEnvironmentVariable("DROPBOX_URL", dropboxUrl);
             }
             string store = Path.Combine(Path.GetTempPath(), "dropbox-stand-in-" + DateTime.Now.Ticks);
-            Console.WriteLine("Dropbox stand-in at {0}, storing under {1}", Environment.GetEnvironmentVariable("DROPBOX_URL"), store);
+            Console.WriteLine("Dropbox stand-in at {0}, storing under {1}", dropboxUrl, store);
 
-            using (DropboxServer server = new DropboxServer(Environment.GetEnvironmentVariable("DROPBOX_URL"), store))
+            using (DropboxServer server = new DropboxServer(dropboxUrl, store))
             {
                 snsDropboxUploader plugin = new snsDropboxUploader();
                 Console.WriteLine("{0}: {1} (icon {2})", plugin.GetSNSName(), plugin.GetSNSDescription(), plugin.GetSNSIcon().Size);
@@ -59,8 +61,10 @@ namespace example
                 {
                     plugin.UploadImage(files[0]);
                     WaitFor(() => errorHandler.Errors.Count > 0 || files.All(file =>
-                        new FileInfo(Path.Combine(store, folder, Path.GetFileName(file))).Exists
-                        && new FileInfo(Path.Combine(store, folder, Path.GetFileName(file))).Length == new FileInfo(file).Length));
+                    {
+                        FileInfo stored = new FileInfo(Path.Combine(store, folder, Path.GetFileName(file)));
+                        return stored.Exists && stored.Length == new FileInfo(file).Length;
+                    }));
                     foreach (string stored in Directory.GetFiles(store, "*", SearchOption.AllDirectories))
                     {
                         Console.WriteLine("stored {0} ({1} bytes)", stored, new FileInfo(stored).Length);
