@@ -243,6 +243,17 @@ namespace tests
         }
 
         [Fact]
+        public void AFileThatDoesNotStartIsReportedAndTheBatchGoesOn()
+        {
+            string first = NewFile("first.jpg", 3000), third = NewFile("third.png", 2000);
+            Uploader plugin = SignIn("https://www.dropbox.com/home#!/home/Photos", first, Path.Combine(m_folder, "missing.jpg"), third);
+
+            Assert.Equal("https://www.dropbox.com/home#!/home/Photos/", UploadBatch(plugin, first));
+            Assert.True(File.Exists(Path.Combine(m_folder, "Photos", "third.png")));
+            Assert.Single(m_errorHandler.Errors);
+        }
+
+        [Fact]
         public void CancelStopsTheBatchAfterTheFileInFlight()
         {
             string first = NewFile("first.jpg", 3000);

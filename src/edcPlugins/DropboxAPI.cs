@@ -101,7 +101,7 @@ namespace edcPlugins
         {
             // Dropbox redirects the browser to callbackURL after the user decides, carrying
             // oauth_token or not_approved.
-            string paras = "oauth_token=" + requestToken.oauth_token + "&oauth_callback=" + callbackURL;
+            string paras = "oauth_token=" + requestToken.oauth_token + "&oauth_callback=" + HttpUtility.UrlEncode(callbackURL);
             return Authorize + "?" + paras;
         }
 

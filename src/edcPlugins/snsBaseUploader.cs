@@ -68,11 +68,19 @@ namespace edcPlugins
 
         /// <summary>
         /// Starts the upload of one file: the client application calls it with the first file,
-        /// the plugin with the others.
+        /// the plugin with the others. A file that can't be read is reported and does not start.
         /// </summary>
         public bool UploadImage(string path)
         {
-            return uploadImageImpl(path, Path.GetFileName(path), File.ReadAllBytes(path), MimeMapping.GetMimeMapping(path));
+            try
+            {
+                return uploadImageImpl(path, Path.GetFileName(path), File.ReadAllBytes(path), MimeMapping.GetMimeMapping(path));
+            }
+            catch (Exception ex)
+            {
+                m_errorHandler.ReportError(this, ex);
+                return false;
+            }
         }
 
         /// <summary>

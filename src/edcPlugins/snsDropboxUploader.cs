@@ -130,12 +130,13 @@ namespace edcPlugins
                 string dest = m_api.GetAuthorizationLink(m_requestToken);
                 NavigateTo(dest);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any failure while signing in clears the stored token so the next Init does not
-                // retry stale credentials.
+                // Any failure while signing in is reported and clears the stored token so the
+                // next Init does not retry stale credentials.
                 ResetDropboxToken(send);
                 NavigateToBlank();
+                ProcessException(ex);
             }
         }
 
@@ -422,9 +423,14 @@ namespace edcPlugins
                         m_send.Refresh();
                     }
                 }                
+                else
+                {
+                    // A file that did not start brings no completion, so the batch goes on with
+                    // the next file here.
+                    return continueUpload();
+                }
 
-                // True whenever another file exists and no cancel is pending, whether or not
-                // UploadImage started it.
+                // True once another file has started; its completion goes on with the batch.
                 return true;
             }
             else
