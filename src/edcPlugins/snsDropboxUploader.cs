@@ -75,7 +75,7 @@ namespace edcPlugins
             // InitPlugin runs on a thread-pool thread so the network checks and token calls do not
             // block the caller; the result is never awaited, so its failures surface only through
             // navigation and token state.
-            IAsyncResult ar = del.BeginInvoke(send, null, null);
+            del.BeginInvoke(send, null, null);
         }
         /// <summary>
         /// Inits the plugin.
@@ -190,11 +190,11 @@ namespace edcPlugins
                     m_accessToken = m_api.GetAccessToken(token, m_requestToken);
                     if (!m_accessToken.oauth_token.Equals(string.Empty))
                     {
-                        object token_oauth = m_accessToken.oauth_token.ToString();
+                        object token_oauth = m_accessToken.oauth_token;
                         // Token and secret are persisted before the user ID check, so
                         // TryLoadDropboxTokenfromProperties can reuse them on the next start.
                         m_send.Write("boot.save.dropbox.token", ref token_oauth);
-                        token_oauth = m_accessToken.oauth_token_secret.ToString();
+                        token_oauth = m_accessToken.oauth_token_secret;
                         m_send.Write("boot.save.dropbox.secret", ref token_oauth);
 
                         int userID = m_api.GetUserID(m_accessToken);
@@ -270,7 +270,7 @@ namespace edcPlugins
 
         private bool TryLoadDropboxTokenfromProperties(CEDCSender send)
         {
-            object readObj = (object)0;
+            object readObj = 0;
             IntPtr val = new IntPtr();
             m_accessToken = new DropboxAPI.DropboxAccessTokenData();
             m_accessToken.oauth_token = string.Empty;
@@ -337,7 +337,6 @@ namespace edcPlugins
                     if (string.IsNullOrEmpty(m_destinationFolder))
                     {
                         string uid = m_api.GetUserID(m_accessToken).ToString();
-                        m_api.GetUserHomePage(uid);
                         NavigateTo(m_api.GetUserHomePage(uid));
                     }
                     else
@@ -415,7 +414,7 @@ namespace edcPlugins
                 {
                     // Progress at the start of a file: with 4 files, starting index 2 reports
                     // 200/4 = 50.
-                    object o_percent = (uint)(((float)(m_percent * 100) / m_sFiles.Length));
+                    object o_percent = (uint)(m_percent * 100 / m_sFiles.Length);
 
                     if (m_send != null)
                     {
