@@ -58,8 +58,7 @@ namespace edcPlugins
         /// </summary>
         public string GetUserHomePage(string uid)
         {
-            string homeLogic = "https://www.dropbox.com/home#!/home";
-            return homeLogic;
+            return "https://www.dropbox.com/home#!/home";
         }
 
         public DropboxRequestTokenData GetRequestToken()

@@ -215,7 +215,7 @@ namespace edcPlugins
             }
             else
             { 
-                string lastSlash = "#!/";
+                string hashBang = "#!/";
                 string home = "#!/home/";
                 int start = 0;
                 // For a browsed URL ending in "#!/home/Photos" the folder becomes "Photos/"; a
@@ -227,10 +227,10 @@ namespace edcPlugins
                 }
                 else
                 {
-                    homePos = sUrl.IndexOf(lastSlash);
+                    homePos = sUrl.IndexOf(hashBang);
                     if (homePos > 0)
                     {
-                        start = homePos + lastSlash.Length;
+                        start = homePos + hashBang.Length;
                     }
                 }
                 // Start stays zero when neither marker is found or it sits at position zero, and
@@ -341,10 +341,10 @@ namespace edcPlugins
                     }
                     else
                     {
-                        string homeLogic = "https://www.dropbox.com/home#!/";                    
+                        string homeUrl = "https://www.dropbox.com/home#!/";                    
                         // m_destinationFolder already ends in "/" when not empty, as set by
                         // ProcessAutorizedURL.
-                        NavigateTo(m_api.GetUserHomePage(homeLogic) + "/" + m_destinationFolder);
+                        NavigateTo(m_api.GetUserHomePage(homeUrl) + "/" + m_destinationFolder);
                     }
                     return true;
                 }
